@@ -84,6 +84,14 @@ internal static class Game
         return PossessionBehavior.PossessedGnome;
     }
 
+    /// <summary>Possesses, and waits for the gnome to land.</summary>
+    public static Transform PossessAndLand()
+    {
+        Transform body = Body(Possess());
+        Run(1f);
+        return body;
+    }
+
     public static Transform Body(EnemyGnome gnome) => gnome.GetComponent<Rigidbody>().transform;
 
     public static EnemyGnome Spare() => UnityEngine.Object.FindObjectsOfType<EnemyGnome>().Single();

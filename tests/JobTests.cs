@@ -86,8 +86,7 @@ public class JobTests
     public void Drive_WalksJumpsAndTurnsWithTheCameraAtTheEye()
     {
         Game.Load();
-        Transform body = Game.Body(Game.Possess());
-        Game.Run(1f);
+        Transform body = Game.PossessAndLand();
         Vector3 start = body.position;
         Vector3 ahead = Game.Ahead();
 
@@ -116,15 +115,13 @@ public class JobTests
     public void Attack_HurtsEnemiesAndPlayersInReachThenTellsAndHits()
     {
         Game.Load();
-        EnemyGnome gnome = Game.Possess();
-        Game.Run(0.5f);
-        Transform body = Game.Body(gnome);
+        Transform body = Game.PossessAndLand();
         Enemy other = Game.OtherEnemy();
         other.transform.position = body.position + Game.Ahead() * 1.5f;
         PlayerHealth player = Game.OtherPlayer(body.position + Game.Ahead(), 2);
 
         Game.Press(KeyCode.E);
-        Animator anim = gnome.GetComponent<Animator>();
+        Animator anim = body.GetComponent<Animator>();
         Assert.True(anim.GetBool("Attack"));
         Assert.True(anim.GetBool("PickaxeTell"));
         Assert.False(anim.GetBool("PickaxeHit"));

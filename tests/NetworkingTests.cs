@@ -99,8 +99,7 @@ public class NetworkingTests
     {
         Game.Load();
         Game.JoinRoom(1, master: true);
-        Transform body = Game.Body(Game.Possess());
-        Game.Run(1f);
+        Transform body = Game.PossessAndLand();
         PlayerHealth remote = Game.OtherPlayer(body.position + Game.Ahead(), 2);
         Game.Press(KeyCode.E);
         Assert.Equal(100, remote.health);

@@ -60,11 +60,9 @@ public class RuleTests
     public void Drive_StopsWhileAnotherPlayerHoldsTheGnome()
     {
         Game.Load();
-        EnemyGnome gnome = Game.Possess();
-        Game.Run(1f);
-        Transform body = Game.Body(gnome);
+        Transform body = Game.PossessAndLand();
         Vector3 start = body.position;
-        gnome.GetComponent<PhysGrabObject>().playerGrabbing.Add(new GameObject().AddComponent<PhysGrabber>());
+        body.GetComponent<PhysGrabObject>().playerGrabbing.Add(new GameObject().AddComponent<PhysGrabber>());
 
         Game.Run(1f, KeyCode.W);
         Assert.Equal(start, body.position);
@@ -75,8 +73,7 @@ public class RuleTests
     public void Attack_WithinItsCooldownDoesNothing()
     {
         Game.Load();
-        Transform body = Game.Body(Game.Possess());
-        Game.Run(1f);
+        Transform body = Game.PossessAndLand();
         Enemy other = Game.OtherEnemy();
         other.transform.position = body.position + Game.Ahead() * 1.5f;
 
@@ -93,8 +90,7 @@ public class RuleTests
     public void Attack_MissesEnemiesBeyondTwoMetresOrFiftyDegreesOff()
     {
         Game.Load();
-        Transform body = Game.Body(Game.Possess());
-        Game.Run(1f);
+        Transform body = Game.PossessAndLand();
         Enemy other = Game.OtherEnemy();
         Vector3 ahead = Game.Ahead();
         other.transform.position = body.position + ahead * 2.2f;

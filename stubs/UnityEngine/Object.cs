@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine's object model: Object, GameObject, Component,
 // Behaviour, MonoBehaviour and Transform. There is no engine behind it: the
 // scene is a plain list of GameObjects, and EngineLoop sends the messages.
+// Destroy acts at once, not at the end of the frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;

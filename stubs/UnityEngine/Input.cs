@@ -50,7 +50,7 @@ public static class Time
 {
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
-    public static float fixedDeltaTime { get; set; } = 0.02f;
+    public static float fixedDeltaTime => 0.02f;
 }
 
 public static class Screen

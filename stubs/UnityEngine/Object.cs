@@ -227,7 +227,7 @@ public class Transform : Component
         set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
     }
 
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
+    public Vector3 eulerAngles => rotation.eulerAngles;
 
     public void SetParent(Transform newParent, bool worldPositionStays)
     {

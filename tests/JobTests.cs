@@ -166,6 +166,7 @@ public class JobTests
         Game.Load();
         PlayerAvatar avatar = PlayerAvatar.instance;
         Vector3 start = PlayerController.instance.rb.transform.position;
+        Vector3 localCameraAt = avatar.localCamera.transform.localPosition;
         EnemyGnome gnome = Game.Possess();
         Transform root = gnome.transform.root;
         Game.Run(1f, KeyCode.W);
@@ -177,6 +178,7 @@ public class JobTests
         Assert.True(avatar.deadSet);
         Assert.False(avatar.gameObject.activeSelf);
         Assert.True(avatar.localCamera.enabled && avatar.playerAvatarCollision.Collider.enabled);
+        Assert.Equal(localCameraAt, avatar.localCamera.transform.localPosition);
         Assert.True(HUDCanvas.instance.transform.Find("HUD/Game Hud/Health").gameObject.activeSelf);
         Assert.Null(Camera.main.GetComponent<PossessionVision>());
         Assert.False(PossessionController.IsEligible());

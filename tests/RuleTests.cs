@@ -139,5 +139,6 @@ public class RuleTests
         Assert.Equal(0, Game.Count("Spare gnome spawned"));
         Game.Run(12f);
         Assert.Equal(1, Game.Count("Spare gnome spawned"));
+        Assert.True(spare.transform.root == null);
     }
 }

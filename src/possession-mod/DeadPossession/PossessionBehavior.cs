@@ -1368,8 +1368,8 @@ public class PossessionBehavior : MonoBehaviour
             hiddenPlayerVisuals.SetActive(!LocalAvatarDead());
             hiddenPlayerVisuals = null;
         }
-        RestoreLocalCamera();
         RestoreGrabAnchors();
+        RestoreLocalCamera();
         RestorePossessionHud();
         if (possessionLight != null)
         {
@@ -1657,7 +1657,7 @@ public class PossessionBehavior : MonoBehaviour
 
     /// <summary>Keeps one hidden, frozen spare gnome around. A spare still
     /// setting up or maturing is left alone; a ready one is kept frozen and
-    /// hidden; otherwise it is dropped and a new one is spawned, at most
+    /// hidden; otherwise it is removed and a new one is spawned, at most
     /// every SpareRetrySeconds.</summary>
     private void UpdateSpare()
     {
@@ -1675,7 +1675,9 @@ public class PossessionBehavior : MonoBehaviour
             return;
         }
 
-        // No ready spare: drop it and spawn a new one after the retry delay.
+        // No ready spare: remove it, unless another player holds it, and
+        // spawn a new one after the retry delay.
+        if (!IsEnemyOwned(spareGnome)) DestroyReleasedBody(spareGnome);
         spareGnome = null;
         ClearSpareConceal();
 

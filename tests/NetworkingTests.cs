@@ -18,7 +18,7 @@ public class NetworkingTests
     private static object[] Sent(byte code) =>
         PhotonNetwork.SentEvents.Where(e => e.Code == code).Select(e => e.Content as object[] ?? new[] { e.Content }).LastOrDefault();
 
-    private static int ViewId(EnemyGnome gnome) => PossessionNetworking.ViewIdOf(gnome).ViewID;
+    private static int ViewId(EnemyGnome gnome) => PossessionNetworking.PhotonViewOf(gnome).ViewID;
 
     [Fact]
     public void Multiplayer_APossessionIsSentAndAnotherPlayersIsRecorded()

@@ -205,8 +205,8 @@ public class PossessionBehavior : MonoBehaviour
             .GetValue(enemyHealth);
         if (hp <= 0)
         {
-            int killerViewId = PhotonNetwork.LocalPlayer?.ActorNumber ?? 0;
-            PossessionNetworking.BroadcastPossessedGnomeKilled(killerViewId);
+            int localActor = PhotonNetwork.LocalPlayer?.ActorNumber ?? 0;
+            PossessionNetworking.BroadcastPossessedGnomeKilled(localActor);
             Instance?.EndPossession();
         }
     }
@@ -273,7 +273,7 @@ public class PossessionBehavior : MonoBehaviour
     }
 
     /// <summary>True for the gnome being possessed right now, or any gnome
-    /// another player's synced `possessed` flag marks as possessed —
+    /// whose root another player's broadcast possession names —
     /// attack and interaction suppression must ignore both.</summary>
     public static bool IsEnemyOwned(Component component)
     {
@@ -386,7 +386,7 @@ public class PossessionBehavior : MonoBehaviour
             if (Time.time > nextMoveBroadcast && !GnomeHeldByOther())
             {
                 nextMoveBroadcast = Time.time + 0.1f;
-                PhotonView pv = PossessionNetworking.ViewIdOf(PossessedGnome);
+                PhotonView pv = PossessionNetworking.PhotonViewOf(PossessedGnome);
                 Transform mesh = gnomeBody != null ? gnomeBody : PossessedRoot;
                 if (mesh != null && pv != null)
                     PossessionNetworking.BroadcastMove(pv.ViewID, mesh.position);
@@ -532,8 +532,8 @@ public class PossessionBehavior : MonoBehaviour
 
         // A wall ahead at knee height that ALSO reaches head height is not a
         // step — genuine walls and tall props must block for real.
-        if (!BlockedBySelf(feet + Vector3.up * 0.05f, dir, 0.55f, obstructMask)) return;
-        if (BlockedBySelf(feet + Vector3.up * 0.45f, dir, 0.55f, obstructMask)) return;
+        if (!BlockedIgnoringSelf(feet + Vector3.up * 0.05f, dir, 0.55f, obstructMask)) return;
+        if (BlockedIgnoringSelf(feet + Vector3.up * 0.45f, dir, 0.55f, obstructMask)) return;
 
         const float checkAhead = 0.4f;
         Vector3 ahead = feet + dir * checkAhead + Vector3.up * 0.3f;
@@ -543,8 +543,8 @@ public class PossessionBehavior : MonoBehaviour
     }
 
     /// <summary>True when the ray hits anything other than the possessed
-    /// body itself (the husk root or any of its children).</summary>
-    private bool BlockedBySelf(Vector3 origin, Vector3 dir, float length, int mask)
+    /// body itself (the gnome's root or any of its children).</summary>
+    private bool BlockedIgnoringSelf(Vector3 origin, Vector3 dir, float length, int mask)
     {
         foreach (RaycastHit hit in Physics.RaycastAll(origin, dir, length,
             mask, QueryTriggerInteraction.Ignore))
@@ -1123,14 +1123,14 @@ public class PossessionBehavior : MonoBehaviour
             return;
         }
         PhotonView photonView = Traverse.Create(avatar).Field("photonView").GetValue<PhotonView>();
-        int viewId = photonView != null && photonView.Owner != null ? photonView.Owner.ActorNumber : -1;
-        if (viewId == PhotonNetwork.LocalPlayer?.ActorNumber)
+        int ownerActor = photonView != null && photonView.Owner != null ? photonView.Owner.ActorNumber : -1;
+        if (ownerActor == PhotonNetwork.LocalPlayer?.ActorNumber)
         {
             health.Hurt(damage, false);
         }
         else
         {
-            PossessionNetworking.SendPossessedPlayerHurt(viewId, damage);
+            PossessionNetworking.SendPossessedPlayerHurt(ownerActor, damage);
         }
     }
 
@@ -1707,8 +1707,8 @@ public class PossessionBehavior : MonoBehaviour
             a.updateRotation = false;
             a.isStopped = true;
         }
-        Rigidbody spareRb = root.GetComponentInChildren<Rigidbody>();
-        if (spareRb != null) { spareRb.isKinematic = false; spareRb.useGravity = true; }
+        Rigidbody body = root.GetComponentInChildren<Rigidbody>();
+        if (body != null) { body.isKinematic = false; body.useGravity = true; }
     }
 
     /// <summary>Per-frame re-assertion of the spare standby: any movement

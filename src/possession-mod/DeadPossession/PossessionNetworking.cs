@@ -25,7 +25,7 @@ public static class PossessionNetworking
     public static void Setup() => PhotonNetwork.NetworkingClient.EventReceived += OnEvent;
 
     /// <summary>The PhotonView of the gnome's EnemyParent, or null.</summary>
-    public static PhotonView ViewIdOf(EnemyGnome gnome)
+    public static PhotonView PhotonViewOf(EnemyGnome gnome)
     {
         Transform root = gnome != null ? PossessionBehavior.RootOf(gnome) : null;
         EnemyParent parent = root != null ? root.GetComponent<EnemyParent>() : null;
@@ -38,7 +38,7 @@ public static class PossessionNetworking
     /// clear it when gnome is null.</summary>
     public static void BroadcastPossession(int actor, EnemyGnome gnome)
     {
-        PhotonView view = ViewIdOf(gnome);
+        PhotonView view = PhotonViewOf(gnome);
         Send(PossessionEvent, new object[] { actor, view != null ? view.ViewID : -1 }, ReceiverGroup.Others);
     }
 
@@ -48,7 +48,7 @@ public static class PossessionNetworking
     /// <summary>The host, which owns the enemy state, applies the hurt.</summary>
     public static void SendPossessedHurt(EnemyGnome gnome, int damage)
     {
-        PhotonView view = ViewIdOf(gnome);
+        PhotonView view = PhotonViewOf(gnome);
         if (view != null) Send(PossessedHurtEvent, new object[] { view.ViewID, damage }, ReceiverGroup.MasterClient);
     }
 

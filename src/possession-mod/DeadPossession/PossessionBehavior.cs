@@ -494,10 +494,8 @@ public class PossessionBehavior : MonoBehaviour
 
     private void RestorePlayerColliders()
     {
-        foreach (var state in playerPinColliders)
+        foreach (var (c, wasEnabled) in playerPinColliders)
         {
-            Collider c = state.Collider;
-            bool wasEnabled = state.WasEnabled;
             if (c != null) c.enabled = wasEnabled;
         }
         playerPinColliders.Clear();
@@ -689,10 +687,8 @@ public class PossessionBehavior : MonoBehaviour
         Transform root, List<(MonoBehaviour comp, Type type)> candidates)
     {
         var destroyed = new HashSet<UnityEngine.Object>();
-        foreach (var candidate in candidates)
+        foreach (var (comp, type) in candidates)
         {
-            MonoBehaviour comp = candidate.comp;
-            Type type = candidate.type;
             if (comp == null || destroyed.Contains(comp)) continue;
             bool required = false;
             if (root != null)
@@ -1230,11 +1226,7 @@ public class PossessionBehavior : MonoBehaviour
                 ? (List<string>)AccessTools.Field(typeof(EnemyDirector), "debugNoVision")
                     .GetValue(director)
                 : null;
-            if (list == null) { }
-            else
-            {
-                list.Remove(noVisionSteamId);
-            }
+            list?.Remove(noVisionSteamId);
             noVisionSteamId = null;
         }
 
@@ -1628,7 +1620,7 @@ public class PossessionBehavior : MonoBehaviour
             catch { }
             return info;
         }
-        catch (System.Exception ex) { return "probe-failed: " + ex.Message; }
+        catch (Exception ex) { return "probe-failed: " + ex.Message; }
     }
 
     private bool SpareSetupPending()
@@ -1781,17 +1773,13 @@ public class PossessionBehavior : MonoBehaviour
     {
         if (!spareConcealed) return;
         spareConcealed = false;
-        foreach (var state in spareRenderers)
+        foreach (var (r, wasEnabled) in spareRenderers)
         {
-            Renderer r = state.Renderer;
-            bool wasEnabled = state.WasEnabled;
             if (r != null) r.enabled = wasEnabled;
         }
         spareRenderers.Clear();
-        foreach (var state in spareColliders)
+        foreach (var (c, wasEnabled) in spareColliders)
         {
-            Collider c = state.Collider;
-            bool wasEnabled = state.WasEnabled;
             if (c != null) c.enabled = wasEnabled;
         }
         spareColliders.Clear();

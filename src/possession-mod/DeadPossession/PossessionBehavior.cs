@@ -1015,10 +1015,10 @@ public class PossessionBehavior : MonoBehaviour
         PhysGrabber g = LocalAvatar.physGrabber;
         if (g != null)
         {
-            float desired = 2f;
+            float desired = PossessedGrabReach;
             try { desired = Traverse.Create(g).Field("pullerDistance").GetValue<float>(); }
             catch { }
-            float pullDist = Mathf.Clamp(desired, 0.7f, 2f);
+            float pullDist = Mathf.Clamp(desired, 0.7f, PossessedGrabReach);
             Vector3 pullerPos = eye + rot * Vector3.forward * pullDist;
             if (g.physGrabPointPuller != null) g.physGrabPointPuller.position = pullerPos;
             // PhysGrabBeam is what the lasers and the grab raycast actually
